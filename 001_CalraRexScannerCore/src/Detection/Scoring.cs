@@ -32,10 +32,10 @@ public static class ConfidenceCalculator
     public static FindingLevel Level(int confidence, Severity severity)
     {
         // Informational severity stays informational whatever the confidence.
-        if (severity == Severity.Informativo) return FindingLevel.Informativo;
-        // Evidencia needs confidence at least 90 and severity Alto or higher; lower severities top
+        if (severity == Severity.Info) return FindingLevel.Informativo;
+        // Evidencia needs confidence at least 90 and severity High or higher; lower severities top
         // out at Fuerte.
-        if (confidence >= 90) return severity >= Severity.Alto ? FindingLevel.Evidencia : FindingLevel.Fuerte;
+        if (confidence >= 90) return severity >= Severity.High ? FindingLevel.Evidencia : FindingLevel.Fuerte;
         if (confidence >= 75) return FindingLevel.Fuerte;
         return FindingLevel.Sospechoso;
     }

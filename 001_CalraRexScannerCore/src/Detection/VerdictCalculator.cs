@@ -20,7 +20,7 @@ public static class VerdictCalculator
         else
         {
             if (javaProcs.Any(j => !j.CommandLineRead)) notes.Add("No se pudo leer la línea de comandos de Minecraft.");
-            if (javaProcs.Any(j => j.ModulesState == ScannerState.AccessDenied || j.ModulesState == ScannerState.Failed)) notes.Add("No se pudieron enumerar las DLL cargadas en Minecraft.");
+            if (javaProcs.Any(j => j.ModulesState == ScannerState.Failed)) notes.Add("No se pudieron enumerar las DLL cargadas en Minecraft.");
         }
         foreach (var s in scanners.Where(s => s.State == ScannerState.Failed)) notes.Add($"El escáner «{s.Name}» falló: {s.Notes}");
         // Any note at all makes coverage partial.

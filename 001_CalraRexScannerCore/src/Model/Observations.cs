@@ -22,6 +22,18 @@ public sealed class SignatureInfo
     public static SignatureInfo NotChecked() => new();
 }
 
+/// <summary>
+/// VERSIONINFO del fichero; cada campo es null cuando el recurso no lo trae.
+/// </summary>
+public sealed class VersionData
+{
+    public string? ProductName { get; set; }
+    public string? CompanyName { get; set; }
+    public string? FileDescription { get; set; }
+    public string? FileVersion { get; set; }
+    public string? OriginalFilename { get; set; }
+}
+
 public sealed class SystemObservation
 {
     public string OsDescription { get; set; } = "";
@@ -110,6 +122,19 @@ public sealed class JavaProcessObservation
     public string? ParentProcess { get; set; }
 }
 
+/// <summary>
+/// Un agente de Java (-javaagent, -agentpath, -agentlib) de la línea de comandos.
+/// </summary>
+public sealed class JavaAgentObservation
+{
+    public string Name { get; set; } = "";
+    public string Path { get; set; } = "";
+    public bool Exists { get; set; }
+    public string? Sha256 { get; set; }
+    public List<string> ClassPrefixHits { get; set; } = new();
+    public List<string> ClassNameHits { get; set; } = new();
+}
+
 public sealed class ModuleObservation
 {
     public string Name { get; set; } = "";
@@ -181,4 +206,42 @@ public sealed class MinecraftInstanceObservation
     public List<FileObservation> RecentFiles { get; set; } = new();
 
     public List<ClientJarCheck> ClientJarChecks { get; set; } = new();
+}
+
+/// <summary>
+/// Un mod de la carpeta mods, leído como datos; Enabled es false para los desactivados.
+/// </summary>
+public sealed class ModObservation
+{
+    public string FileName { get; set; } = "";
+    public string Path { get; set; } = "";
+    public long? Size { get; set; }
+    public string? LastWriteUtc { get; set; }
+    public bool Enabled { get; set; }
+    public string? Sha256 { get; set; }
+    public bool IsZip { get; set; }
+    public int EntryCount { get; set; }
+    public string? Loader { get; set; }
+    public string? ModId { get; set; }
+    public string? ModName { get; set; }
+    public string? ModVersion { get; set; }
+    public List<string> ClassPrefixHits { get; set; } = new();
+    public List<string> ClassNameHits { get; set; } = new();
+    public string? Notes { get; set; }
+}
+
+/// <summary>
+/// Un fichero o carpeta en disco; Kind dice de dónde sale (recent, root_jar, artifact,
+/// resourcepack, download).
+/// </summary>
+public sealed class FileObservation
+{
+    public string Path { get; set; } = "";
+    public string Name { get; set; } = "";
+    public string Kind { get; set; } = "";
+    public bool IsDirectory { get; set; }
+    public long? Size { get; set; }
+    public string? LastWriteUtc { get; set; }
+    public string? Sha256 { get; set; }
+    public string? Label { get; set; }
 }

@@ -13,6 +13,46 @@ public sealed class ScannerResult
     public long DurationMs { get; set; }
 }
 
+/// <summary>Paquete de reglas con el que se hizo el análisis.</summary>
+public sealed class RulesInfo
+{
+    public string Version { get; set; } = "";
+    public string Sha256 { get; set; } = "";
+    /// <summary>"embedded" (de fábrica) o "downloaded" (caché verificada).</summary>
+    public string Source { get; set; } = "";
+}
+
+/// <summary>Un indicador de una regla que ha casado, con el valor que casó.</summary>
+public sealed class MatchedIndicator
+{
+    public string Type { get; set; } = "";
+    public string Value { get; set; } = "";
+    public int Weight { get; set; }
+}
+
+/// <summary>
+/// Hallazgo de una regla sobre un elemento observado; Id es estable para la misma regla, objetivo
+/// e indicadores.
+/// </summary>
+public sealed class Finding
+{
+    public string Id { get; set; } = "";
+    public string RuleId { get; set; } = "";
+    public string Title { get; set; } = "";
+    public string Category { get; set; } = "";
+    public Severity Severity { get; set; }
+    public int Confidence { get; set; }
+    public FindingLevel Level { get; set; }
+    public string Evidence { get; set; } = "";
+    public string Reason { get; set; } = "";
+    public string Target { get; set; } = "";
+    public string TargetKey { get; set; } = "";
+    public string? Path { get; set; }
+    public string? Sha256 { get; set; }
+    public List<MatchedIndicator> Indicators { get; set; } = new();
+    public SortedDictionary<string, string> Details { get; set; } = new(StringComparer.Ordinal);
+}
+
 public sealed class Observations
 {
     public SystemObservation System { get; set; } = new();

@@ -30,12 +30,12 @@ public sealed class ModuleScanner : IScanner
             var obs = j.Obs;
             ctx.Progress($"Revisando las DLL cargadas en Java (PID {obs.Pid})");
 
-            // A Failed or Unsupported listing skips both modules and threads for that process.
+            // A Failed or Skipped listing skips both modules and threads for that process.
             var list = ctx.Platform.Modules.ListModules(obs.Pid);
             obs.ModulesState = list.State;
-            if (list.State is ScannerState.Failed or ScannerState.Unsupported)
+            if (list.State is ScannerState.Failed or ScannerState.Skipped)
             {
-                // Unsupported is logged but not counted, so it alone never turns the result into
+                // Skipped is logged but not counted, so it alone never turns the result into
                 // Failed.
                 if (list.State == ScannerState.Failed) failed++;
                 ctx.Log.Warn(Name, $"PID {obs.Pid}: {list.Error}");
@@ -106,7 +106,7 @@ public sealed class ModuleScanner : IScanner
                                $"{obs.ThreadCount} hilos, {obs.UnbackedThreads.Count} fuera de módulo, instrument={obs.InstrumentLoaded}");
         }
 
-        // Failed only when every target failed; Unsupported processes keep the outcome from being
+        // Failed only when every target failed; Skipped processes keep the outcome from being
         // Failed.
         if (failed == targets.Count) return new ScannerOutcome(ScannerState.Failed, "no se pudieron enumerar los módulos de ningún proceso de Java");
         return failed > 0 ? ScannerOutcome.Partial($"{failed} procesos de Java sin acceso a sus módulos") : ScannerOutcome.Ok();

@@ -92,9 +92,9 @@ public sealed class ScanContext
             // as a relative path.
             if (!string.IsNullOrEmpty(root))
             {
-                // Only a folder named exactly ".minecraft" is classed as DotMinecraft; every other
-                // launcher folder is LauncherDataDir.
-                Locations.Add(Path.Combine(root, folder), folder == ".minecraft" ? LocationClass.DotMinecraft : LocationClass.LauncherDataDir);
+                // Only a folder named exactly ".minecraft" is classed as GameDirectory; every other
+                // launcher folder is LauncherDirectory.
+                Locations.Add(Path.Combine(root, folder), folder == ".minecraft" ? LocationClass.GameDirectory : LocationClass.LauncherDirectory);
             }
         }
         // Both caches live in this context, so deduplication lasts a single scan.
