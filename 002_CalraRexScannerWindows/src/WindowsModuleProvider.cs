@@ -13,7 +13,7 @@ namespace CalraRex.Scanner.Windows
             using var handle = WindowsProcessProvider.Open(pid, NativeMethods.PROCESS_QUERY_INFORMATION | NativeMethods.PROCESS_VM_READ);
             if (handle is null)
             {
-                return new ModuleListResult(ScannerState.Unavailable, [], $"sin acceso al proceso (error {Marshal.GetLastPInvokeError()})");
+                return new ModuleListResult(ScannerState.Failed, [], $"sin acceso al proceso (error {Marshal.GetLastPInvokeError()})");
             }
 
             nint[]? modules = null;
@@ -33,7 +33,7 @@ namespace CalraRex.Scanner.Windows
                         Thread.Sleep(50);
                         continue;
                     }
-                    return new ModuleListResult(ScannerState.Unavailable, [], $"EnumProcessModulesEx: error {err}");
+                    return new ModuleListResult(ScannerState.Failed, [], $"EnumProcessModulesEx: error {err}");
                 }
 
                 // The 32 spare slots absorb modules loaded between the size query and the fill;
@@ -58,7 +58,7 @@ namespace CalraRex.Scanner.Windows
 
             if (modules is null)
             {
-                return new ModuleListResult(ScannerState.Unavailable, [], "la lista de módulos cambiaba sin parar");
+                return new ModuleListResult(ScannerState.Failed, [], "la lista de módulos cambiaba sin parar");
             }
 
             // needed is in bytes; dividing by the pointer size gives the number of valid entries.
@@ -88,7 +88,7 @@ namespace CalraRex.Scanner.Windows
                 }
             }
 
-            return new ModuleListResult(unnamed == 0 ? ScannerState.Ok : ScannerState.Limited, result,
+            return new ModuleListResult(unnamed == 0 ? ScannerState.Ok : ScannerState.Partial, result,
                 unnamed == 0 ? null : $"{unnamed} módulos sin nombre (descargados durante la lectura)");
         }
     }

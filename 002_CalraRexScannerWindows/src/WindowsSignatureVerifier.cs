@@ -16,7 +16,7 @@ namespace CalraRex.Scanner.Windows
         // devuelve el código directamente, no por GetLastError).
         private const int TRUST_E_NOSIGNATURE = unchecked((int)0x800B0100);
         /// <summary>
-        /// The remaining trust codes are sorted into Absent, Invalid or Unverifiable in Verify; any
+        /// The remaining trust codes are sorted into Unsigned, Invalid or Error in Verify; any
         /// other 0x800B facility code falls through to Untrusted.
         /// </summary>
         private const int TRUST_E_SUBJECT_FORM_UNKNOWN = unchecked((int)0x800B0003);
@@ -62,10 +62,10 @@ namespace CalraRex.Scanner.Windows
                         State = hr switch
                         {
                             0 => SignatureState.Valid,
-                            TRUST_E_NOSIGNATURE or TRUST_E_SUBJECT_FORM_UNKNOWN or TRUST_E_PROVIDER_UNKNOWN => SignatureState.Absent,
+                            TRUST_E_NOSIGNATURE or TRUST_E_SUBJECT_FORM_UNKNOWN or TRUST_E_PROVIDER_UNKNOWN => SignatureState.Unsigned,
                             TRUST_E_BAD_DIGEST or TRUST_E_CERT_SIGNATURE => SignatureState.Invalid,
-                            CRYPT_E_FILE_ERROR => SignatureState.Unverifiable,
-                            _ => (hr >>> 16) == 0x800B ? SignatureState.Untrusted : SignatureState.Unverifiable,
+                            CRYPT_E_FILE_ERROR => SignatureState.Error,
+                            _ => (hr >>> 16) == 0x800B ? SignatureState.Untrusted : SignatureState.Error,
                         },
                     };
 

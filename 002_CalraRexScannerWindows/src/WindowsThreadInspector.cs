@@ -22,7 +22,7 @@ namespace CalraRex.Scanner.Windows
                 WindowsProcessProvider.Open(pid, NativeMethods.PROCESS_QUERY_INFORMATION);
             if (process is null)
             {
-                return new ThreadInspection(ScannerState.Unavailable, 0, [], "sin acceso al proceso");
+                return new ThreadInspection(ScannerState.Failed, 0, [], "sin acceso al proceso");
             }
 
             (ulong Start, ulong End)[] ranges = modules
@@ -37,13 +37,13 @@ namespace CalraRex.Scanner.Windows
             using NativeMethods.SafeKernelHandle snapshot = NativeMethods.CreateToolhelp32Snapshot(NativeMethods.TH32CS_SNAPTHREAD, 0);
             if (snapshot.IsInvalid)
             {
-                return new ThreadInspection(ScannerState.Unavailable, 0, anomalies, "CreateToolhelp32Snapshot falló");
+                return new ThreadInspection(ScannerState.Failed, 0, anomalies, "CreateToolhelp32Snapshot falló");
             }
 
             NativeMethods.THREADENTRY32 entry = new() { dwSize = (uint)sizeof(NativeMethods.THREADENTRY32) };
             if (!NativeMethods.Thread32First(snapshot, &entry))
             {
-                return new ThreadInspection(ScannerState.Unavailable, 0, anomalies, "Thread32First falló");
+                return new ThreadInspection(ScannerState.Failed, 0, anomalies, "Thread32First falló");
             }
 
             do
@@ -113,8 +113,8 @@ namespace CalraRex.Scanner.Windows
             // Demasiados hilos sin leer no es que el proceso sea extraño: es que no
             // hemos podido mirarlo, y la diferencia se cuenta aparte.
             ScannerState state = inspected == 0
-                ? ScannerState.Unavailable
-                : unreadable > inspected / 2 ? ScannerState.Limited : ScannerState.Ok;
+                ? ScannerState.Failed
+                : unreadable > inspected / 2 ? ScannerState.Partial : ScannerState.Ok;
 
             return new ThreadInspection(state, inspected, anomalies,
                 unreadable > 0 ? $"{unreadable} hilos sin leer" : null);
