@@ -1,4 +1,6 @@
 #nullable enable
+using System.Diagnostics;
+using System.Text;
 using CalraRex.Scanner.Core.Model;
 
 namespace CalraRex.Scanner.Core.Platform;
@@ -121,4 +123,92 @@ public sealed class BasicSystemInfoProvider : ISystemInfoProvider
         IsElevated = false,
         ProcessorCount = Environment.ProcessorCount,
     };
+}
+
+/// <summary>
+/// Procesos con lo que .NET expone, portable; padre y línea de comandos de /proc donde existe.
+/// </summary>
+public sealed class BasicProcessProvider : IProcessProvider
+{
+    /// <summary>
+    /// Names are kept as the system gives them ("java" on Linux), so ProcessScanner.IsJavaName
+    /// still recognizes Java.
+    /// </summary>
+    public IReadOnlyList<RawProcess> ListProcesses()
+    {
+        var result = new List<RawProcess>();
+        foreach (var p in Process.GetProcesses())
+        {
+            using (p)
+            {
+                try { result.Add(new RawProcess(p.Id, ParentPid(p.Id), p.ProcessName)); }
+                catch (InvalidOperationException) { }   // terminó mientras se listaba
+            }
+        }
+        return result;
+    }
+
+    public string? GetImagePath(int pid)
+    {
+        try
+        {
+            using var p = Process.GetProcessById(pid);
+            return p.MainModule?.FileName;
+        }
+        catch (Exception) { return null; }   // sin acceso o ya terminado
+    }
+
+    /// <summary>
+    /// /proc/&lt;pid&gt;/cmdline holds the arguments separated by NUL; they are joined back into one
+    /// line that CommandLineParser.Split turns into the same arguments.
+    /// </summary>
+    public string? GetCommandLine(int pid)
+    {
+        var args = ReadProc(pid, "cmdline")?.Split('\0', StringSplitOptions.None).ToList();
+        if (args is null) return null;
+        // The list ends with the empty piece after the final NUL.
+        if (args.Count > 0 && args[^1].Length == 0) args.RemoveAt(args.Count - 1);
+        if (args.Count == 0) return null;
+        var program = args[0].Any(char.IsWhiteSpace) ? "\"" + args[0] + "\"" : args[0];
+        return string.Join(' ', args.Skip(1).Select(Quote).Prepend(program));
+    }
+
+    public bool? Is64Bit(int pid) => null;
+
+    /// <summary>
+    /// Quotes an argument with spaces or quotes so that Split reads it back: backslashes count
+    /// only before a quote, where they are doubled.
+    /// </summary>
+    private static string Quote(string arg)
+    {
+        if (arg.Length > 0 && !arg.Any(c => char.IsWhiteSpace(c) || c == '"')) return arg;
+        var sb = new StringBuilder("\"");
+        int backslashes = 0;
+        foreach (var c in arg)
+        {
+            if (c == '\\') { backslashes++; continue; }
+            if (c == '"') sb.Append('\\', backslashes * 2 + 1).Append('"');
+            else sb.Append('\\', backslashes).Append(c);
+            backslashes = 0;
+        }
+        return sb.Append('\\', backslashes * 2).Append('"').ToString();
+    }
+
+    /// <summary>
+    /// The fourth field of /proc/&lt;pid&gt;/stat; the name in parentheses may hold spaces, so the
+    /// fields are counted from the last ')'.
+    /// </summary>
+    private static int ParentPid(int pid)
+    {
+        var stat = ReadProc(pid, "stat");
+        if (stat is null) return 0;
+        var fields = stat[(stat.LastIndexOf(')') + 1)..].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        return fields.Length > 1 && int.TryParse(fields[1], out var ppid) ? ppid : 0;
+    }
+
+    private static string? ReadProc(int pid, string file)
+    {
+        try { return File.ReadAllText($"/proc/{pid}/{file}"); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
+    }
 }
