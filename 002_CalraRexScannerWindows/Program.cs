@@ -36,8 +36,15 @@ namespace CalraRex.Scanner.Windows
 
             if (Option("--verificar") is { } reportPath) return Verify(reportPath, Option("--clave"));
             if (Option("--codigo") is not null && Option("--api") is null) return WrongUse();
-            Uri? apiUri = null;
-            if (Option("--api") is { } api && !Uri.TryCreate(api, UriKind.Absolute, out apiUri)) return WrongUse();
+            ApiClient? api = null;
+            // ApiClient refuses plain HTTP except on loopback; a bad address is a wrong use.
+            try { if (Option("--api") is { } address) api = new ApiClient(new Uri(address), UpdateChecker.CurrentVersion()); }
+            catch (Exception ex) when (ex is UriFormatException or ArgumentException)
+            {
+                Console.Error.WriteLine(ex.Message);
+                return WrongUse();
+            }
+            using var client = api;
 
             var platform = OperatingSystem.IsWindows()
                 ? WindowsPlatform.Create()
@@ -49,7 +56,6 @@ namespace CalraRex.Scanner.Windows
             var rules = store.LoadBest();
             var tool = new ToolInfo(UpdateChecker.CurrentVersion(), Hashing.Sha256File(typeof(Program).Assembly.Location) ?? "");
 
-            using var client = apiUri is null ? null : new ApiClient(apiUri, tool.Version);
             ReviewSession? session = null;
             if (client is not null)
             {
