@@ -173,7 +173,7 @@ namespace CalraRex.Scanner.Windows
         [DllImport("kernel32.dll", SetLastError = true)]
         internal static extern bool IsWow64Process(SafeProcessHandle hProcess, out bool Wow64Process);
 
-        [DllImport("kernel32.dll", SetLastError = true, EntryPoint = "QueryFullProcessImageNameW")]
+        [DllImport("kernel32.dll", SetLastError = true)]
         internal static extern bool QueryFullProcessImageNameW(SafeProcessHandle hProcess, uint dwFlags, char* lpExeName, ref uint lpdwSize);
 
         [DllImport("kernel32.dll", SetLastError = true)]
