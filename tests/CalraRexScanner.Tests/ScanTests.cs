@@ -48,6 +48,22 @@ public class ScanTests
     }
 
     [Fact]
+    public void A_partial_scanner_without_findings_is_insufficient_information()
+    {
+        using var world = new TestWorld();
+        world.AddVersion(intact: true);
+        var java = Path.Combine(world.Root, "jdk", "bin", "java");
+        var processes = new FakeProcesses().Add(1, "java", java, $"{java} net.minecraft.client.main.Main --version 1.21.4 --gameDir {world.GameDir}")
+            .Add(2, "java", java, null);
+
+        var (result, _) = Scan(world, processes);
+
+        Assert.Equal(ScannerState.Partial, result.Scanners.Single(s => s.Name == "java").State);
+        Assert.Empty(result.Findings);
+        Assert.Equal(ScanStatus.InformacionInsuficiente, result.Summary.Status);
+    }
+
+    [Fact]
     public void JavaScanner_reads_the_minecraft_command_line()
     {
         using var world = new TestWorld();

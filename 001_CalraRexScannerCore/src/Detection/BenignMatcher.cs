@@ -14,9 +14,9 @@ public static class BenignMatcher
     {
         foreach (var e in entries)
         {
-            if (e.Match.Count == 0) continue;
-            // Indicators on the known_benign field make every entry containing them fail to match.
-            if (e.Match.All(i => i.Field != "known_benign" && IndicatorEvaluator.Evaluate(i, values) is not null)) return e;
+            // Indicators on the known_benign field are skipped; an entry with nothing else never matches.
+            if (e.Match.All(i => i.Field == "known_benign")) continue;
+            if (e.Match.All(i => i.Field == "known_benign" || IndicatorEvaluator.Evaluate(i, values) is not null)) return e;
         }
         return null;
     }

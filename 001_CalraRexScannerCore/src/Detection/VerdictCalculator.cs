@@ -23,6 +23,7 @@ public static class VerdictCalculator
             if (javaProcs.Any(j => j.ModulesState == ScannerState.Failed)) notes.Add("No se pudieron enumerar las DLL cargadas en Minecraft.");
         }
         foreach (var s in scanners.Where(s => s.State == ScannerState.Failed)) notes.Add($"El escáner «{s.Name}» falló: {s.Notes}");
+        foreach (var s in scanners.Where(s => s.State == ScannerState.Partial)) notes.Add($"El escáner «{s.Name}» no pudo revisarlo todo: {s.Notes}");
         // Any note at all makes coverage partial.
         bool coverageFull = notes.Count == 0;
         var significant = findings.Where(f => f.Level != FindingLevel.Informativo).ToList();

@@ -36,7 +36,7 @@ public sealed partial class PathAnonymizer
         _prefixes = pairs.OrderByDescending(p => p.Item1.Length).ToList();
         _inText = _prefixes.Select(p => (
             new Regex(
-                "(?i)" + string.Join(@"[\\/]", p.Item1.Split('\\').Select(Regex.Escape)) + @"(?=[\\/;""',=:]|$)",
+                "(?i)" + string.Join(@"[\\/]", p.Item1.Split('\\').Select(Regex.Escape)) + @"(?=[\\/;""',=:\s]|$)",
                 RegexOptions.CultureInvariant, System.TimeSpan.FromMilliseconds(250)),
             p.Token)).ToList();
     }

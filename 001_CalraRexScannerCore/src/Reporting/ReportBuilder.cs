@@ -157,7 +157,7 @@ public static class ReportVerifier
         if (root["integrity"] is not JsonObject integ)
             return new VerificationResult(false, null, false, false, "falta el bloque integrity");
 
-        var claimedReportHash = integ["report_sha256"]?.GetValue<string>();
+        var claimedReportHash = Text(integ["report_sha256"]);
         string recomputed;
         try { recomputed = ReportBuilder.ReportHash(root); }
         catch (InvalidOperationException ex)
@@ -167,7 +167,7 @@ public static class ReportVerifier
         bool hashOk = claimedReportHash is not null &&
                       CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(claimedReportHash), Encoding.ASCII.GetBytes(recomputed));
 
-        bool obsOk = integ["observations_sha256"]?.GetValue<string>() ==
+        bool obsOk = Text(integ["observations_sha256"]) ==
                      Hashing.Sha256Hex(CanonicalJson.ToBytes(root["observations"]));
 
         // La raíz de los hallazgos se recalcula desde el propio informe.
@@ -177,19 +177,19 @@ public static class ReportVerifier
             var items = new JsonArray();
             // Entries that are not objects are skipped, and findings without an id sort first as
             // null. This has to match FindingsRoot for the roots to agree.
-            foreach (var f in arr.OfType<JsonObject>().OrderBy(f => f["id"]?.GetValue<string>(), StringComparer.Ordinal))
+            foreach (var f in arr.OfType<JsonObject>().OrderBy(f => Text(f["id"]), StringComparer.Ordinal))
                 items.Add(new JsonObject
                 {
-                    ["id"] = f["id"]?.GetValue<string>(),
+                    ["id"] = Text(f["id"]),
                     ["sha256"] = Hashing.Sha256Hex(CanonicalJson.ToBytes(f)),
                 });
-            findingsOk = integ["findings_root"]?.GetValue<string>() == Hashing.Sha256Hex(CanonicalJson.ToBytes(items));
+            findingsOk = Text(integ["findings_root"]) == Hashing.Sha256Hex(CanonicalJson.ToBytes(items));
         }
 
         bool? sigOk = null;
         if (sessionKey is not null)
         {
-            var claimed = integ["signature"]?["value"]?.GetValue<string>();
+            var claimed = Text((integ["signature"] as JsonObject)?["value"]);
             // The expected signature is built from the recomputed hash, not the claimed one, so
             // editing the content invalidates the signature too.
             sigOk = claimed is not null && claimedReportHash is not null &&
@@ -207,4 +207,8 @@ public static class ReportVerifier
 
         return new VerificationResult(hashOk, sigOk, obsOk, findingsOk, problem);
     }
+
+    /// <summary>El texto de un valor JSON de tipo cadena; null si falta o es de otro tipo, para que
+    /// la comprobación falle en vez de lanzar.</summary>
+    private static string? Text(JsonNode? node) => node is JsonValue v && v.TryGetValue(out string? s) ? s : null;
 }
