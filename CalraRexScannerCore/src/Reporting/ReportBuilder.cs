@@ -13,8 +13,7 @@ namespace CalraRex.Scanner.Core.Reporting;
 public sealed record ToolInfo(string Version, string BuildSha256);
 
 /// <summary>
-/// Datos de la sesión de revisión que entran dentro de la parte firmada del informe
-/// (SPEC: sesión, firma y verificación).
+/// Datos de la sesión de revisión que entran dentro de la parte firmada del informe.
 /// </summary>
 public sealed class ReviewSession
 {
@@ -34,7 +33,7 @@ public static class Timestamps
 /// <summary>Construye, serializa y firma el informe JSON.</summary>
 public static class ReportBuilder
 {
-    /// <summary>Dominio de la firma, con separador final (SPEC: 10.2).</summary>
+    /// <summary>Dominio de la firma, con separador final.</summary>
     public const string SignatureDomain = "calrarex-scanner/report/v1\n";
 
     /// <param name="rulesSha256">Hash SHA‑256 del paquete de reglas usado.</param>
@@ -142,7 +141,7 @@ public sealed record VerificationResult(bool HashOk, bool? SignatureOk, bool Obs
     public bool Ok => HashOk && ObservationsOk && FindingsOk && SignatureOk != false;
 }
 
-/// <summary>Comprueba la integridad y la firma de un informe (SPEC: RF-10).</summary>
+/// <summary>Comprueba la integridad y la firma de un informe.</summary>
 public static class ReportVerifier
 {
     /// <param name="sessionKey">Clave de la sesión; sin ella se verifica solo el hash y la integridad interna.</param>

@@ -4,7 +4,7 @@ using CalraRex.Scanner.Core.Serialization;
 
 namespace CalraRex.Scanner.Core.Reporting;
 
-/// <summary>E/S del informe: nombre de archivo y guardado (SPEC: RF-10).</summary>
+/// <summary>E/S del informe: nombre de archivo y guardado.</summary>
 public static class ReportStore
 {
     /// <summary>Nombre de archivo sugerido: <c>informe-calrarex-AAAAMMDD-HHMMSS-ID.json</c> con la hora local.</summary>
