@@ -84,7 +84,7 @@ namespace CalraRex.Scanner.Windows
                     // If this call fails, info stays zeroed and the module is listed at base 0
                     // with size 0.
                     NativeMethods.GetModuleInformation(handle, modules[i], out var info, (uint)sizeof(NativeMethods.MODULEINFO));
-                    result.Add(new RawModule(new string(pName, 0, (int)len), (ulong)info.lpBaseOfDll, (ulong)info.SizeOfImage));
+                    result.Add(new RawModule(new string(pName, 0, (int)len), (ulong)info.lpBaseOfDll, info.SizeOfImage));
                 }
             }
 

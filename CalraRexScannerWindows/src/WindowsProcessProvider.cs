@@ -4,7 +4,7 @@ using CalraRex.Scanner.Core.Platform;
 
 namespace CalraRex.Scanner.Windows
 {
-    public sealed unsafe partial class WindowsProcessProvider : IProcessProvider
+    public sealed unsafe class WindowsProcessProvider : IProcessProvider
     {
         public IReadOnlyList<RawProcess> ListProcesses()
         {

@@ -90,7 +90,7 @@ public sealed class ApiClient : IDisposable
         if (raw.StartsWith("SC", StringComparison.Ordinal) && raw.Length == 10) raw = raw[2..];
         // Input that is not 8 characters after cleaning is sent back only cleaned and uppercased,
         // and the server decides whether it is valid.
-        return raw.Length == 8 ? "SC-" + raw[..4] + "-" + raw[4..] : new string(code.Where(char.IsLetterOrDigit).Select(char.ToUpperInvariant).ToArray());
+        return raw.Length == 8 ? "SC-" + raw[..4] + "-" + raw[4..] : raw;
     }
 
     private async Task<T> SendJsonAsync<T>(HttpMethod method, string path, object? body, CancellationToken ct)

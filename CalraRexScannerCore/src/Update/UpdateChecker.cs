@@ -1,3 +1,4 @@
+using System.Reflection;
 using CalraRex.Scanner.Core.Api;
 
 namespace CalraRex.Scanner.Core.Update;
@@ -8,8 +9,8 @@ public static class UpdateChecker
     public static string CurrentVersion()
     {
         // Falls back to the assembly version's first three parts, then to "0.0.0".
-        string raw = System.Reflection.CustomAttributeExtensions
-            .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>(typeof(UpdateChecker).Assembly)
+        string raw = typeof(UpdateChecker).Assembly
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion
             ?? typeof(UpdateChecker).Assembly.GetName().Version?.ToString(3)
             ?? "0.0.0";
