@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.Runtime.InteropServices;
+using Microsoft.Win32.SafeHandles;
 using CalraRex.Scanner.Core.Platform;
 
 namespace CalraRex.Scanner.Windows
@@ -44,10 +45,10 @@ namespace CalraRex.Scanner.Windows
         /// Abre el proceso solo el tiempo necesario. Devuelve null cuando el acceso
         /// está denegado o el proceso ya no existe, sin obligar a solicitar elevación.
         /// </summary>
-        internal static Microsoft.Win32.SafeHandles.SafeProcessHandle? Open(int pid, uint access)
+        internal static SafeProcessHandle? Open(int pid, uint access)
         {
             // bInheritHandle is false, so the handle never leaks into child processes.
-            Microsoft.Win32.SafeHandles.SafeProcessHandle handle = NativeMethods.OpenProcess(access, false, pid);
+            SafeProcessHandle handle = NativeMethods.OpenProcess(access, false, pid);
             if (handle.IsInvalid)
             {
                 handle.Dispose();
@@ -66,7 +67,7 @@ namespace CalraRex.Scanner.Windows
             {
                 return false;
             }
-            using Microsoft.Win32.SafeHandles.SafeProcessHandle? handle = Open(pid, NativeMethods.PROCESS_QUERY_LIMITED_INFORMATION);
+            using SafeProcessHandle? handle = Open(pid, NativeMethods.PROCESS_QUERY_LIMITED_INFORMATION);
             if (handle is null)
             {
                 return null;
@@ -78,7 +79,7 @@ namespace CalraRex.Scanner.Windows
 
         public string? GetImagePath(int pid)
         {
-            using Microsoft.Win32.SafeHandles.SafeProcessHandle? handle = Open(pid, NativeMethods.PROCESS_QUERY_LIMITED_INFORMATION);
+            using SafeProcessHandle? handle = Open(pid, NativeMethods.PROCESS_QUERY_LIMITED_INFORMATION);
             if (handle is null)
             {
                 return null;
@@ -99,7 +100,7 @@ namespace CalraRex.Scanner.Windows
         /// </summary>
         private static string? CommandLineFromKernel(int pid)
         {
-            using Microsoft.Win32.SafeHandles.SafeProcessHandle? handle = Open(pid, NativeMethods.PROCESS_QUERY_LIMITED_INFORMATION);
+            using SafeProcessHandle? handle = Open(pid, NativeMethods.PROCESS_QUERY_LIMITED_INFORMATION);
             if (handle is null)
             {
                 return null;
@@ -134,7 +135,7 @@ namespace CalraRex.Scanner.Windows
             {
                 return null;
             }
-            using Microsoft.Win32.SafeHandles.SafeProcessHandle? handle = Open(pid, NativeMethods.PROCESS_QUERY_INFORMATION | NativeMethods.PROCESS_VM_READ);
+            using SafeProcessHandle? handle = Open(pid, NativeMethods.PROCESS_QUERY_INFORMATION | NativeMethods.PROCESS_VM_READ);
             if (handle is null)
             {
                 return null;
@@ -164,7 +165,7 @@ namespace CalraRex.Scanner.Windows
         }
 
         /// <summary>Lectura completa de memoria del proceso: una lectura corta cuenta como fallo.</summary>
-        private static bool Read(Microsoft.Win32.SafeHandles.SafeProcessHandle handle, nint address, void* buffer, nuint size) =>
+        private static bool Read(SafeProcessHandle handle, nint address, void* buffer, nuint size) =>
             NativeMethods.ReadProcessMemory(handle, address, buffer, size, out nuint read) && read == size;
     }
 }

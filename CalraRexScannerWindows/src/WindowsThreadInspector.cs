@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using Microsoft.Win32.SafeHandles;
 using CalraRex.Scanner.Core.Model;
 using CalraRex.Scanner.Core.Platform;
 
@@ -18,7 +19,7 @@ namespace CalraRex.Scanner.Windows
 
         public ThreadInspection Inspect(int pid, IReadOnlyList<RawModule> modules)
         {
-            using Microsoft.Win32.SafeHandles.SafeProcessHandle? process =
+            using SafeProcessHandle? process =
                 WindowsProcessProvider.Open(pid, NativeMethods.PROCESS_QUERY_INFORMATION);
             if (process is null)
             {

@@ -18,24 +18,24 @@ public static partial class CommandLineRedactor
     /// character class "|" es un carácter literal: meter "refreshToken|accessToken" ahí
     /// no pide OPCIONAL estos nombres, manda a borrar cualquier argumento que tenga una P.
     /// </summary>
-    private static readonly System.Collections.Generic.HashSet<string> SecretFlags = new(System.StringComparer.OrdinalIgnoreCase)
+    private static readonly HashSet<string> SecretFlags = new(StringComparer.OrdinalIgnoreCase)
     {
         "--accessToken", "--session", "--sessionId", "--password", "--xuid",
         "--clientId", "--userProperties", "--profileProperties", "--auth-token", "--authToken",
         "--token", "--msaToken", "--refreshToken",
     };
 
-    public static System.Collections.Generic.List<string> Redact(System.Collections.Generic.IReadOnlyList<string> args)
+    public static List<string> Redact(IReadOnlyList<string> args)
     {
-        var output = new System.Collections.Generic.List<string>(args.Count);
+        var output = new List<string>(args.Count);
         for (var i = 0; i < args.Count; i++)
         {
             var arg = args[i];
-            var eq = arg.IndexOf('=', System.StringComparison.Ordinal);
+            var eq = arg.IndexOf('=', StringComparison.Ordinal);
 
             // Tres formas válidas de llevar un secreto en una línea de Java:
             // "--accessToken=abc", "--accessToken abc" y "-DaccessToken=abc".
-            if (arg.StartsWith("--", System.StringComparison.Ordinal) && eq > 2 && SecretFlags.Contains(arg[..eq]))
+            if (arg.StartsWith("--", StringComparison.Ordinal) && eq > 2 && SecretFlags.Contains(arg[..eq]))
                 output.Add(arg[..(eq + 1)] + Redacted);
             else if (SecretFlags.Contains(arg))
             {
@@ -44,7 +44,7 @@ public static partial class CommandLineRedactor
                 // sees it. A secret flag that is the last argument stays alone.
                 if (i + 1 < args.Count) { output.Add(Redacted); i++; }
             }
-            else if (arg.Equals("--uuid", System.StringComparison.OrdinalIgnoreCase))
+            else if (arg.Equals("--uuid", StringComparison.OrdinalIgnoreCase))
             {
                 output.Add(arg);
                 // The --uuid value is kept verbatim and skipped. Otherwise a 32-hex UUID without

@@ -15,13 +15,13 @@ namespace CalraRex.Scanner.Core.Privacy;
 public sealed partial class PathAnonymizer
 {
     /// <summary>Prefijo normalizado con "\" → token. Orden: de mayor longitud a menor.</summary>
-    private readonly System.Collections.Generic.List<(string Prefix, string Token)> _prefixes;
+    private readonly List<(string Prefix, string Token)> _prefixes;
 
     /// <summary>
     /// Cada carpeta llega con su token. El nombre de usuario, si se da, se borra además en
     /// cualquier parte del texto, porque no todas las carpetas lo escriben igual.
     /// </summary>
-    public PathAnonymizer(System.Collections.Generic.IEnumerable<System.Collections.Generic.KeyValuePair<string, string>> folders, string? userName = null)
+    public PathAnonymizer(IEnumerable<KeyValuePair<string, string>> folders, string? userName = null)
     {
         // El nombre de usuario solo se usa si es lo bastante largo y no es una palabra
         // genérica: uno corto o común acabaría reemplazado dentro de rutas y palabras ajenas.
@@ -37,7 +37,7 @@ public sealed partial class PathAnonymizer
         _inText = _prefixes.Select(p => (
             new Regex(
                 "(?i)" + string.Join(@"[\\/]", p.Item1.Split('\\').Select(Regex.Escape)) + @"(?=[\\/;""',=:\s]|$)",
-                RegexOptions.CultureInvariant, System.TimeSpan.FromMilliseconds(250)),
+                RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(250)),
             p.Token)).ToList();
     }
 
@@ -45,7 +45,7 @@ public sealed partial class PathAnonymizer
     /// Nombres que no identifican a nadie por sí solos y que, reemplazados, romperían rutas
     /// y palabras corrientes.
     /// </summary>
-    private static readonly System.Collections.Generic.HashSet<string> TooGeneric = new(System.StringComparer.OrdinalIgnoreCase)
+    private static readonly HashSet<string> TooGeneric = new(StringComparer.OrdinalIgnoreCase)
     {
         "user", "users", "admin", "administrator", "administrador", "usuario",
         "public", "default", "java", "minecraft", "windows", "program", "files",
@@ -57,7 +57,7 @@ public sealed partial class PathAnonymizer
     /// Folders that resolve to empty are dropped. The user name is the last segment of UserProfile,
     /// with either slash style accepted.
     /// </summary>
-    public static PathAnonymizer ForCurrentUser(KnownFolders f) => new(new System.Collections.Generic.Dictionary<string, string>
+    public static PathAnonymizer ForCurrentUser(KnownFolders f) => new(new Dictionary<string, string>
     {
         [f.Temp] = "%TEMP%",
         [f.LocalAppData] = "%LOCALAPPDATA%",
@@ -83,7 +83,7 @@ public sealed partial class PathAnonymizer
         var n = Normalize(path);
         foreach (var (prefix, token) in _prefixes)
         {
-            if (n.Length >= prefix.Length && n.StartsWith(prefix, System.StringComparison.OrdinalIgnoreCase)
+            if (n.Length >= prefix.Length && n.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
                 && (n.Length == prefix.Length || n[prefix.Length] == '\\'))
             {
                 // The first match wins, and the rest of the path keeps its original text. The user
@@ -97,7 +97,7 @@ public sealed partial class PathAnonymizer
     }
 
     /// <summary>Prefijos reescritos como texto normal, con la misma precedencia que las rutas.</summary>
-    private readonly System.Collections.Generic.List<(Regex Rx, string Token)> _inText;
+    private readonly List<(Regex Rx, string Token)> _inText;
 
     /// <summary>
     /// Anonimiza las rutas que aparecen DENTRO de un texto, p. ej. en los argumentos:
@@ -109,7 +109,7 @@ public sealed partial class PathAnonymizer
         if (string.IsNullOrEmpty(text)) return text ?? "";
         var s = text;
         foreach (var (rx, token) in _inText)
-            try { s = rx.Replace(s, token.Replace("$", "$$", System.StringComparison.Ordinal)); }
+            try { s = rx.Replace(s, token.Replace("$", "$$", StringComparison.Ordinal)); }
             catch (RegexMatchTimeoutException) { return "<texto no anonimizable>"; }
         // Se conserva el separador final ("\" o "/") tal como venía.
         return TextSafety.Clean(StripUserName(OtherUserProfile().Replace(s, m => "%OTHERUSER%" + m.Value[^1])));
@@ -121,7 +121,7 @@ public sealed partial class PathAnonymizer
     {
         // The replacement ignores case and runs anywhere, even inside words. That is why the
         // constructor requires a name of at least 3 chars that is not in TooGeneric.
-        return _userName is null ? s : s.Replace(_userName, "%USERNAME%", System.StringComparison.OrdinalIgnoreCase);
+        return _userName is null ? s : s.Replace(_userName, "%USERNAME%", StringComparison.OrdinalIgnoreCase);
     }
 
     private static string Normalize(string p) => p.Replace('/', '\\');
