@@ -12,7 +12,7 @@ namespace CalraRex.Scanner.Windows
     /// </summary>
     public sealed unsafe class WindowsSignatureVerifier : ISignatureVerifier
     {
-        // TRUST_E_* expresados como HRESULT (sin marshal.GetLastWin32Error: la API
+        // TRUST_E_* expresados como HRESULT (sin Marshal.GetLastWin32Error: la API
         // devuelve el código directamente, no por GetLastError).
         private const int TRUST_E_NOSIGNATURE = unchecked((int)0x800B0100);
         /// <summary>

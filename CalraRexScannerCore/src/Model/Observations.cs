@@ -162,11 +162,11 @@ public sealed class ThreadAnomaly
 }
 
 // ---------------------------------------------------------------------------
-// clientjar and instance profiles
+// client.jar and instance profiles
 // ---------------------------------------------------------------------------
 
 /// <summary>
-/// Verification of the active clientjar against its manifest.
+/// Verification of the active client.jar against its manifest.
 /// </summary>
 public sealed class ClientJarCheck
 {
